@@ -170,13 +170,13 @@ namespace SampleEnclosurePlugin
                     // Locate on/off does not replace the stored status; it only toggles
                     // LocateActive and re-sends the last status pattern with the requested locate
                     // bits ORed in.
-                    case BlinkState.BlinkStateOn:
+                    case BlinkState.On:
                         currentSlot.LocateActive = true;
                         // The mask is indexed by the BlinkState value, so enum values must line up
                         // with the nine mask entries (0..8).
                         Mask = (UInt64)OemBlinkMask[(UInt64)currentSlot.LastState];
                         break;
-                    case BlinkState.BlinkStateOff:
+                    case BlinkState.Off:
                         currentSlot.LocateActive = false;
                         Mask = (UInt64)OemBlinkMask[(UInt64)currentSlot.LastState];
                         break;
@@ -187,7 +187,7 @@ namespace SampleEnclosurePlugin
                         currentSlot.LastState = State;
                         if (currentSlot.LocateActive)
                         {
-                            Mask = (UInt64)OemBlinkMask[(UInt64)BlinkState.BlinkStateOn];
+                            Mask = (UInt64)OemBlinkMask[(UInt64)BlinkState.On];
                         }
                         break;
                 }
@@ -201,7 +201,7 @@ namespace SampleEnclosurePlugin
             return Mask;
         }
 
-        public String Name
+        public override String Name
         {
             get
             {
@@ -264,7 +264,7 @@ namespace SampleEnclosurePlugin
         /// Two round trips: first the drive map lookup, then the LED command built from its
         /// response. Status is never set to true, so this returns false on every path.
         /// </summary>
-        public bool Blink(BlinkState State, byte Bus, byte Device, byte Function)
+        public override bool Blink(BlinkState State, byte Bus, byte Device, byte Function)
         {
             if (mBmcDevice == null)
             {
