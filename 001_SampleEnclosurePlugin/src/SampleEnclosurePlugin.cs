@@ -262,7 +262,7 @@ namespace SampleEnclosurePlugin
 
         /// <summary>
         /// Two round trips: first the drive map lookup, then the LED command built from its
-        /// response. Status is never set to true, so this returns false on every path.
+        /// response.
         /// </summary>
         public override bool Blink(BlinkState State, byte Bus, byte Device, byte Function)
         {
@@ -304,6 +304,7 @@ namespace SampleEnclosurePlugin
                 Console.WriteLine("Failed to send cmd.");
                 return false;
             }
+            Status = true;
 
             return Status;
         }

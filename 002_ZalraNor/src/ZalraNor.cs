@@ -304,10 +304,10 @@ namespace ZalraNor
                 Debug.WriteLine("Failed to send cmd.");
                 return false;
             }
+            sResult = true;
             
             
             
-            // sResult is never set to true, so even a successful send returns false.
             return sResult;
         }
 
