@@ -159,7 +159,11 @@ namespace System.Management
 
         private byte Answer(int netFn, int command, byte[] data, ref byte[] response)
         {
-            if (netFn == 0x30 && command == 0xD5 && data.Length >= 8 && data[0] == 0x01 && data[1] == 0x07)
+            if (netFn != 0x30)
+            {
+                return InvalidCommand;
+            }
+            if (command == 0xD5 && data.Length >= 8 && data[0] == 0x01 && data[1] == 0x07)
             {
                 // Get drive map: bytes 8 and 9 of the reply are the drive and slot, 0xFF if unmapped.
                 int[] drive = Drives.FirstOrDefault(d => d[0] == data[6] && (d[1] << 3 | d[2]) == data[7]);
@@ -168,7 +172,7 @@ namespace System.Management
                 response[9] = (byte)(drive == null ? 0xFF : drive[4]);
                 return Done;
             }
-            if (netFn == 0x30 && command == 0xD5 && data.Length >= 12 && data[0] == 0x00 && data[1] == 0x04)
+            if (command == 0xD5 && data.Length >= 12 && data[0] == 0x00 && data[1] == 0x04)
             {
                 // Set drive status: the LED mask of a mapped drive and slot.
                 if (!Drives.Any(d => d[3] == data[8] && d[4] == data[9]))
@@ -178,13 +182,13 @@ namespace System.Management
                 Console.WriteLine("BMC 0x{0:X2}: drive {1} slot {2} LEDs 0x{3:X4}", mAddress, data[8], data[9], data[10] | data[11] << 8);
                 return Done;
             }
-            if (netFn == 0x30 && command == 0x70 && data.Length >= 2 && data[0] == 0x6C && data[1] == 0x00)
+            if (command == 0x70 && data.Length >= 2 && data[0] == 0x6C && data[1] == 0x00)
             {
                 // Bay status: the pattern last set on each bay.
                 response = (byte[])mBays.Clone();
                 return Done;
             }
-            if (netFn == 0x30 && command == 0x70 && data.Length >= 5 && data[0] == 0x6C && data[1] == 0x01 && data[2] == 0x00)
+            if (command == 0x70 && data.Length >= 5 && data[0] == 0x6C && data[1] == 0x01 && data[2] == 0x00)
             {
                 if (data[3] >= mBays.Length)
                 {
