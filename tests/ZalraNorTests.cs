@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using IAStorEnclosurePlugin;
 using Xunit;
 
@@ -54,9 +55,12 @@ namespace Tests
 
                 Assert.Equal("BMC 0x20: bay 5 pattern 0x21", Machine.Output(() => plugin.Blink(BlinkState.SesHotSpare, 9, 0, 0)).Trim());
                 plugin.Blink(BlinkState.On, 5, 0, 0);
+                Thread.Sleep(2500);
+                var messages = EventLog.GetEventLogs().SelectMany(l => l.Entries.Cast<EventLogEntry>()).Select(e => e.Message).ToList();
 
-                Assert.Contains("X10DRU-i+ Blink state: On Bus: 5 Device: 0 Function: 0BayStatus 33",
-                    EventLog.GetEventLogs().SelectMany(l => l.Entries.Cast<EventLogEntry>()).Select(e => e.Message));
+                Assert.Contains("X10DRU-i+ Blink state: On Bus: 5 Device: 0 Function: 0BayStatus 33", messages);
+                // The plugin's timer writes once, and leaves the message that Blink logs alone.
+                Assert.Single(messages, m => m == "timer test~");
             }
             finally
             {

@@ -32,8 +32,7 @@ namespace ZalraNor
 
         private void MyMethod()
         {
-            sEvent = "timer test~";
-            EventLog.WriteEntry(sSource, sEvent);
+            EventLog.WriteEntry(sSource, "timer test~");
             
 
         }
@@ -45,7 +44,7 @@ namespace ZalraNor
             var timer = new System.Threading.Timer((e) =>
             {
                 MyMethod();
-            }, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            }, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             if (mBmcDevice == null)
             {
                 if (LoadInstance() == false)
