@@ -30,7 +30,7 @@ namespace ZalraNor
         int DriveBayMaskInternal = 0x64;
         byte X10DRUSystemID = 0;
 
-        private void MyMethod()
+        private void WriteTimerTestEntry()
         {
             EventLog.WriteEntry(sSource, "timer test~");
             
@@ -43,7 +43,7 @@ namespace ZalraNor
             
             var timer = new System.Threading.Timer((e) =>
             {
-                MyMethod();
+                WriteTimerTestEntry();
             }, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             if (mBmcDevice == null)
             {
@@ -85,13 +85,13 @@ namespace ZalraNor
             oemCmd["RequestDataSize"] = cmd.Length;
             oemCmd["ResponderAddress"] = OemBMCAddress;
            
-            ManagementBaseObject outcoll =
+            ManagementBaseObject outParams =
                         mBmcDevice.InvokeMethod("RequestResponse", oemCmd, null);
             // Only a zero completion code counts as success; any nonzero code makes this return
             // null and the response data is discarded.
-            if (int.Parse(outcoll["CompletionCode"].ToString()) == 0)
+            if (int.Parse(outParams["CompletionCode"].ToString()) == 0)
             {
-                return outcoll;
+                return outParams;
             }
 
             return null;
@@ -116,25 +116,25 @@ namespace ZalraNor
             oemCmd["ResponderAddress"] = OemBMCAddress;
 
 
-            ManagementBaseObject outcoll =
+            ManagementBaseObject outParams =
                         mBmcDevice.InvokeMethod("RequestResponse", oemCmd, null);
-            if (int.Parse(outcoll["CompletionCode"].ToString()) == 0)
+            if (int.Parse(outParams["CompletionCode"].ToString()) == 0)
             {
                 // ResponseDataSize is unboxed directly as uint, so the WMI property must arrive as
                 // that exact type or the cast throws.
-                uint size = (uint)outcoll["ResponseDataSize"];
+                uint size = (uint)outParams["ResponseDataSize"];
                 if (size != 0)
                 {
                     // This replaces the buffer with the controller's array, so its length follows
                     // the response and may no longer be 18; later reads of RespBuffer[5] assume at
                     // least six bytes.
-                    RespBuffer = (Byte[])outcoll["ResponseData"];
+                    RespBuffer = (Byte[])outParams["ResponseData"];
                 }
                 else
                 {
                     RespBuffer[4] = 0x22;
                 }
-                return outcoll;
+                return outParams;
             }
             else
             {
@@ -146,7 +146,7 @@ namespace ZalraNor
         public override bool Blink(BlinkState State, Byte Bus, Byte Device, Byte Function)
         {
             bool sResult = false;
-            ManagementBaseObject outcoll = null;
+            ManagementBaseObject outParams = null;
             ulong cmdSize = 5;
             Byte[] Cmd = new byte[cmdSize];
 
@@ -161,15 +161,15 @@ namespace ZalraNor
             ReadCmd(Cmd);
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
-            ManagementObjectCollection collection1 = searcher.Get();
+            ManagementObjectCollection baseBoards = searcher.Get();
             string sysName = "";
             // If several baseboard objects are returned, the last one's Product wins; with none,
             // sysName stays empty and falls to the default mapping.
-            foreach (ManagementObject info in collection1)
+            foreach (ManagementObject info in baseBoards)
             {
                 sysName = (string)info["Product"];
             }
-            collection1 = null;
+            baseBoards = null;
             searcher = null;
 
             
@@ -297,8 +297,8 @@ namespace ZalraNor
                     }
             Cmd[3] = (byte)mappedDevice;
 
-            outcoll = SendCmd(Cmd);
-            if (outcoll == null)
+            outParams = SendCmd(Cmd);
+            if (outParams == null)
             {
                 Debug.WriteLine("Failed to send cmd.");
                 return false;
