@@ -274,14 +274,13 @@ namespace SampleEnclosurePlugin
 
             Console.WriteLine("Blink: state: " + State + " Bus: " + Bus);
 
-            bool Status = false;
             ManagementBaseObject outParams = null;
             byte[] cmdBuffer = BuildDrvMapCmdBuffer(Bus, Device, Function);
 
             if (cmdBuffer == null)
             {
                 Console.WriteLine("Failed to build cmd.");
-                return Status;
+                return false;
             }
 
             outParams = SendCmd(cmdBuffer);
@@ -295,7 +294,7 @@ namespace SampleEnclosurePlugin
             if (cmdBuffer == null)
             {
                 Console.WriteLine("Failed to build blink cmd.");
-                return Status;
+                return false;
             }
 
             outParams = SendCmd(cmdBuffer);
@@ -304,15 +303,12 @@ namespace SampleEnclosurePlugin
                 Console.WriteLine("Failed to send cmd.");
                 return false;
             }
-            Status = true;
-
-            return Status;
+            return true;
         }
 
         public byte[] BuildBlinkCmdBuffer(BlinkState State, byte Bus, byte Device,byte Function, byte[] drvMapResp)
         {
-            UInt64 numBytes = OemCmdSize;
-            byte[] cmdBuffer = new byte[numBytes];
+            byte[] cmdBuffer = new byte[OemCmdSize];
 
             // Bytes 8 and 9 of the drive map response hold the drive and slot index; 0xFF in
             // either means the address has no mapped slot, so no LED command is built. A response
@@ -377,7 +373,7 @@ namespace SampleEnclosurePlugin
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error: " + ex.Message.ToString());
+                Console.WriteLine("Error: " + ex.Message);
             }
 
             // mLastLedEvent is created only on success. GetBlinkMask depends on it, and Blink

@@ -145,7 +145,6 @@ namespace ZalraNor
 
         public override bool Blink(BlinkState State, Byte Bus, Byte Device, Byte Function)
         {
-            bool sResult = false;
             ManagementBaseObject outParams = null;
             ulong cmdSize = 5;
             Byte[] Cmd = new byte[cmdSize];
@@ -303,11 +302,7 @@ namespace ZalraNor
                 Debug.WriteLine("Failed to send cmd.");
                 return false;
             }
-            sResult = true;
-            
-            
-            
-            return sResult;
+            return true;
         }
 
         private bool LoadInstance()
@@ -337,7 +332,7 @@ namespace ZalraNor
             }
             catch (Exception e)
             {
-                Debug.WriteLine("Error: " + e.Message.ToString());
+                Debug.WriteLine("Error: " + e.Message);
              }
 
                 // A WMI exception is only logged to the debug output, and the result then depends
