@@ -51,6 +51,9 @@ namespace Tests
             try
             {
                 Machine.Use("Win32_BaseBoard Product=X10DRU-i+", Machine.Bmc);
+                // In an empty log the plugin's timer and its constructor race to register the
+                // source, and the one that loses throws; so it is registered here first.
+                EventLog.CreateEventSource("JordanP", "RobinK");
                 var plugin = new ZalraNor.ZalraNor();
 
                 Assert.Equal("BMC 0x20: bay 5 pattern 0x21", Machine.Output(() => plugin.Blink(BlinkState.SesHotSpare, 9, 0, 0)).Trim());
